@@ -188,7 +188,7 @@ namespace Dazzle.Credentials
                 int len = encoding.GetByteCount(temp);
 
 
-                // If password is null, something went wrong!
+                // With no password, the user name and domain are saved alone.
                 if (password != null)
                 {
                     byte[] passwordBytes = password.ToUnicodeByteArray();
@@ -210,8 +210,10 @@ namespace Dazzle.Credentials
                         Scrub(passwordBytes);
                     }
                 }
-                // This needs cleartext to be allocated, which happens only inside the password
-                // branch, so a null password leaves nothing to write into and the call throws.
+                else
+                {
+                    cleartext = new byte[len];
+                }
                 encoding.GetBytes(temp, 0, temp.Length, cleartext, 0);
 
                 // Protect user name , domain and password
@@ -329,7 +331,7 @@ namespace Dazzle.Credentials
             catch (Exception e)
             {
                 // somethings wrong (decrypt failure)
-                Tracer.Misc.Trace("Decrypt failed exception={0} scheme={1} host={2} entropy={3}", e.Message, scheme, host);
+                Tracer.Misc.Trace("Decrypt failed exception={0} scheme={1} host={2}", e.Message, scheme, host);
                 out_domain = null;
                 out_password = null;
                 out_user = null;

@@ -7,9 +7,8 @@ using System.Text;
 
 using Dazzle.Model;
 using Dazzle.Logger;
-using Dazzle.Config;
 using BrandingHelperUI;
-using BaseClassLibrary;
+using Dazzle.BaseClassLibrary.Net;
 using static Dazzle.Utils;
 using Obrotro.DeliveryServices.Clients.AuthManager;
 

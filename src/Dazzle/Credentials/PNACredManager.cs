@@ -11,10 +11,9 @@ using System.Runtime.InteropServices;
 
 using Dazzle.Model;
 using Dazzle.BaseClassLibrary.Net;
-using Dazzle.BaseClassLibrary.Shims;
 using Dazzle.ProtocolTransition.CSP;
 using Dazzle.Logger;
-using Citrix.DeliveryServices.Clients.AuthManager;
+using Obrotro.DeliveryServices.Clients.AuthManager;
 using Dazzle.DeliveryServicesClient.DeliveryServices;
 using Dazzle.DeliveryServicesClient.DeliveryServices.Requests;
 
@@ -104,9 +103,9 @@ namespace Dazzle.Credentials
 				// PNSss
 				credentials =
 					"    <Credentials>\n"                                     +
-                    "      <UserName>" + Citrix.DeliveryServices.Clients.AuthManager.SDKConstants.UserToken + "</UserName>\n"            +
-                    "      <Password encoding=\"ctx1\">" + Citrix.DeliveryServices.Clients.AuthManager.SDKConstants.PasswordToken + "</Password>\n"        +
-                    "      <Domain type=\"NT\">" + Citrix.DeliveryServices.Clients.AuthManager.SDKConstants.DomainToken + "</Domain>\n"      +
+                    "      <UserName>" + Obrotro.DeliveryServices.Clients.AuthManager.SDKConstants.UserToken + "</UserName>\n"            +
+                    "      <Password encoding=\"ctx1\">" + Obrotro.DeliveryServices.Clients.AuthManager.SDKConstants.PasswordToken + "</Password>\n"        +
+                    "      <Domain type=\"NT\">" + Obrotro.DeliveryServices.Clients.AuthManager.SDKConstants.DomainToken + "</Domain>\n"      +
                     "    </Credentials>\n";
 
                 prePassword =
@@ -493,7 +492,7 @@ namespace Dazzle.Credentials
 			// and number of characters in password (must guess that 
 			// each has single byte characters)
 
-			using (SecureString pwdString = password.ToCtxs1SecureString())
+			using (SecureString pwdString = msgPostPassword.Length > 0 ? password.ToCtxs1SecureString() : new SecureString())
 			{
 				httpwrequest.ContentLength =
 					Encoding.UTF8.GetByteCount(msg.ToString()) +
@@ -880,7 +879,7 @@ namespace Dazzle.Credentials
 
 								try
 								{
-									ret = (ChangePasswordResult) AppReceiver.DomainChangePassword(username, domain, oldPass, newPass);
+									ret = (ChangePasswordResult) AppReceiverDLL.DomainChangePassword(username, domain, oldPass, newPass);
 								}
 								finally
 								{
