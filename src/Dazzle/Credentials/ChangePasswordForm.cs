@@ -66,7 +66,8 @@ namespace Dazzle.Credentials
                 }
                 else
                 {
-                    ChangePasswordResult result = target.ChangePassword(old, newContainer, savePasswordBox.Checked, savePasswordBox.Checked);
+                    // The user name stays saved; a saved password is replaced, or dropped unless asked for.
+                    ChangePasswordResult result = target.ChangePassword(old, newContainer, true, savePasswordBox.Checked);
                     if (result == ChangePasswordResult.Success)
                     {
                         // The manager keeps the new password's container.
