@@ -54,6 +54,9 @@ namespace Dazzle.Tests
         {
             string reply = CredManager.SmartcardSendAndReceiver(TestStore.Url, new StringBuilder("<P><RequestCard /></P>"));
             Assert.Contains("<ResponseCard />", reply);
+
+            Exception error = Assert.Throws<Exception>(() => CredManager.SmartcardSendAndReceiver(TestStore.Url, new StringBuilder("not xml")));
+            Assert.Contains("400", error.Message);
         }
     }
 }

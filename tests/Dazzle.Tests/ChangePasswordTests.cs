@@ -30,6 +30,8 @@ namespace Dazzle.Tests
             TestStore.SignIn(manager);
             Assert.Equal(ChangePasswordResult.Success, Change(manager, "secret1", "secret2"));
             AssertSignsInWith(manager, "secret2");
+            Assert.Equal(ChangePasswordResult.Success, Change(manager, "secret2", "s\u00e9cret3"));
+            AssertSignsInWith(manager, "s\u00e9cret3");
         }
 
         [Fact]

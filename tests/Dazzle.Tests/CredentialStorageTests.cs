@@ -3,6 +3,7 @@ using System.IO;
 
 using Dazzle.Credentials;
 using Dazzle.Model;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Dazzle.Tests
@@ -46,6 +47,28 @@ namespace Dazzle.Tests
             Assert.Equal("alice", second.Username);
             Assert.Equal("EXAMPLE", second.Domain);
             Assert.Equal(CredentialType.None, ((ICredManager)second).CredentialType);
+        }
+
+        [Fact]
+        public void AnEmptyGuidInTheRegistryStillLetsCredentialsBeSaved()
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Obrotro\\Dazzle"))
+            {
+                key.SetValue("Guid", "");
+                try
+                {
+                    typeof(CredentialEncryptor).TypeInitializer.Invoke(null, null);
+                    string store = TestStore.NewStore();
+                    ICredManager first = TestStore.Manager(store);
+                    TestStore.SignIn(first, saveUser: true, savePassword: true);
+                    Assert.Equal(CredentialType.UserDomPassword, Reopen(store, first).CredentialType);
+                }
+                finally
+                {
+                    key.DeleteValue("Guid");
+                    typeof(CredentialEncryptor).TypeInitializer.Invoke(null, null);
+                }
+            }
         }
 
         [Fact]

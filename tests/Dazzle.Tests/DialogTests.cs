@@ -99,11 +99,12 @@ namespace Dazzle.Tests
                 TestStore.Type(box, "pass");
                 TestStore.Type(box, "X", 2);
                 box.Text = box.Text.Remove(3, 1);
+                box.Text = box.Text.Remove(1, 1).Insert(1, "Y");
 
                 Assert.Equal("\a\n\v\r", box.Text);
                 using (PasswordContainer typed = new PasswordContainer(password))
                 {
-                    Assert.Equal("paXs", typed.ToPlainString());
+                    Assert.Equal("pYXs", typed.ToPlainString());
                 }
             }
         }

@@ -124,7 +124,7 @@ namespace Dazzle.Credentials
                         if (rk != null) guid = (string)rk.GetValue("Guid", null);
                     }
                 }
-                if (guid != null)
+                if (!string.IsNullOrEmpty(guid))
                 {
                     ASCIIEncoding ascii = new ASCIIEncoding();
                     // ASCII turns any non-ASCII character into '?', so such Guid strings lose

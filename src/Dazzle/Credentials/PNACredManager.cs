@@ -129,11 +129,11 @@ namespace Dazzle.Credentials
 
 				prePassword =
                     "    <Credentials>\n" +
-                    "      <UserName>" + username + "</UserName>\n" +
+                    "      <UserName>" + SecurityElement.Escape(username) + "</UserName>\n" +
                     "      <Password encoding=\"ctx1\">";
                 credentials =
 					"</Password>\n"                                      +
-                    "      <Domain type=\"NT\">" + domain + "</Domain>\n"      +
+                    "      <Domain type=\"NT\">" + SecurityElement.Escape(domain) + "</Domain>\n"      +
                     "    </Credentials>\n";
 				postPassword =
 					credentials                                  +
@@ -377,7 +377,7 @@ namespace Dazzle.Credentials
                     return fileReply;
 				}
 			}
-			catch (Exception ex)
+			catch (UriFormatException ex)
 			{
 				//suppress failure in parsing the url (for cases when the remote system has a temporarily unparsable url) 
 				Tracer.PNA.Error(ex, "Unexpected exception thrown");
@@ -551,7 +551,7 @@ namespace Dazzle.Credentials
 			var rsp = ds.SendAndReceive(wrequest, true, false);
 			if (rsp.Status == HttpStatusCode.InternalServerError || !string.IsNullOrEmpty(rsp.errorMsg) || rsp.AmException != null || rsp.WebException != null)
 			{
-				throw new Exception(rsp.AmException.Message);
+				throw new Exception(rsp.AmException?.Message ?? rsp.errorMsg);
 			}
 
 			reply.ContentType = rsp.ContentType.ToString();
@@ -695,7 +695,7 @@ namespace Dazzle.Credentials
             username = "";
             domain   = "";
             _usePassthrough = true;
-			Save(true, false);
+			Save(save, false);
 		}
 
 		bool ISetPassword.SetUserDomPass(string user, string dom, PasswordContainer password, bool saveUser, bool savePass)
@@ -996,8 +996,8 @@ namespace Dazzle.Credentials
 					subHeader.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n");
 					subHeader.Append("<AdminProtocol version=\"1.2\">\n");
 					subHeader.Append("  <RequestChangePassword>\n");
-					subHeader.Append("    <UserName>" + this.username + "</UserName>\n");
-					subHeader.Append("    <Domain type=\"NT\">" + this.domain + "</Domain>\n");
+					subHeader.Append("    <UserName>" + SecurityElement.Escape(this.username) + "</UserName>\n");
+					subHeader.Append("    <Domain type=\"NT\">" + SecurityElement.Escape(this.domain) + "</Domain>\n");
 
 					subHeader.Append("    <OldPassword>");
 					mid.Append("</OldPassword>\n");
@@ -1007,12 +1007,11 @@ namespace Dazzle.Credentials
 					end.Append("</AdminProtocol>\n");
 
 					// Calculate the total size from the prefix, postfix 
-					// and number of characters in passwords (must guess that 
-					// each has single byte characters)
+					// and the UTF-8 bytes of the passwords
 					int msgSize = Encoding.UTF8.GetByteCount(subHeader.ToString()) + Encoding.UTF8.GetByteCount(mid.ToString()) + Encoding.UTF8.GetByteCount(end.ToString());
 					using (SecureString pwd = oldpassword.ToPlainSecureString())
 					{
-						msgSize += pwd.Length;
+						msgSize += Utf8ByteCount(pwd);
 
 						// we had to extract the characters to count them, 
 						// so immediately erase them. The WriteChars method 
@@ -1021,7 +1020,7 @@ namespace Dazzle.Credentials
 					}
 					using (SecureString pwd = newpassword.ToPlainSecureString())
 					{
-						msgSize += pwd.Length;
+						msgSize += Utf8ByteCount(pwd);
 
 						// we had to extract the characters to count them, 
 						// so immediately erase them. The WriteChars method 
@@ -1123,6 +1122,13 @@ namespace Dazzle.Credentials
 		}
 		#endregion
         
+		private static unsafe int Utf8ByteCount(SecureString pwd)
+		{
+			IntPtr ptr = Marshal.SecureStringToBSTR(pwd);
+			try { return Encoding.UTF8.GetByteCount((char*)ptr, pwd.Length); }
+			finally { Marshal.ZeroFreeBSTR(ptr); }
+		}
+
 		private static unsafe void WritePasswordToStream(TextWriter w, 
 			PasswordContainer password, 
 			StringType strType)

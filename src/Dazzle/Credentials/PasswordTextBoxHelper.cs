@@ -70,12 +70,13 @@ namespace Dazzle.Credentials
 
 			// Note: from here on
 			// 1) Index is where we stopped checking, and the change occured, where we add or remove text.
-			//		this is either 1 letter deleted, 1 letter added
+			//		this is either 1 letter deleted, 1 letter added or 1 letter replaced
 			// 2) Test for added or deleted will be where the underlying char in TextBox is added or removed from SecureString
 
 
 			// letter was added if TextBox is longer and SecureString shorter
 			// letter was deleted if TextBox is shorter and SecureString longer
+			// letter was typed over a selected one if both are as long
 			var added = true;
 
 			if (textBox.Text.Length <= password.Length)
@@ -83,7 +84,11 @@ namespace Dazzle.Credentials
 				added = false;
 			}
 
-			if (added)
+			if (textBox.Text.Length == password.Length)
+			{
+				password.SetAt(i, signatureEnumerator.Current);
+			}
+			else if (added)
 			{
 				// After the loop the enumerator's current value is the newly typed character at
 				// index i.
