@@ -8,7 +8,7 @@ using Xunit;
 namespace Dazzle.Tests
 {
     /// <summary>
-    /// Jobs 4 and 7: single sign-on and smart-card requests through the authentication manager.
+    /// Single sign-on and smart-card requests through the authentication manager.
     /// </summary>
     public class AuthManagerTests
     {

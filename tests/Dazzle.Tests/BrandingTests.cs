@@ -7,7 +7,7 @@ using Xunit;
 namespace Dazzle.Tests
 {
     /// <summary>
-    /// Job 8: dialog branding through the native branding library.
+    /// Dialog branding through the native branding library.
     /// </summary>
     public class BrandingTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Dazzle.Tests
 {
     /// <summary>
-    /// Job 5: password changes through the server and through the native helper.
+    /// Password changes through the server and through the native helper.
     /// </summary>
     public class ChangePasswordTests
     {

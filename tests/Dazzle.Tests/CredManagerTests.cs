@@ -7,7 +7,7 @@ using Xunit;
 namespace Dazzle.Tests
 {
     /// <summary>
-    /// Job 1: one credential manager per store and call type.
+    /// One credential manager per store and call type.
     /// </summary>
     public class CredManagerTests
     {

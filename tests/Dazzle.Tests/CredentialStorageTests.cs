@@ -9,7 +9,7 @@ using Xunit;
 namespace Dazzle.Tests
 {
     /// <summary>
-    /// Job 6: credentials saved encrypted per store under Config.CredSaveDir.
+    /// Credentials saved encrypted per store under Config.CredSaveDir.
     /// </summary>
     public class CredentialStorageTests
     {

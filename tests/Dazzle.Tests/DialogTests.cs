@@ -9,7 +9,7 @@ using Xunit;
 namespace Dazzle.Tests
 {
     /// <summary>
-    /// Jobs 2 and 5: the sign-in and change-password dialogs, driven as a person would under Xvfb.
+    /// The sign-in and change-password dialogs, driven as a person would under Xvfb.
     /// </summary>
     public class DialogTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace Dazzle.Tests
 {
     /// <summary>
-    /// Job 3: requests to the store's server with the credentials put in.
+    /// Requests to the store's server with the credentials put in.
     /// </summary>
     public class ProxyRequestTests
     {
