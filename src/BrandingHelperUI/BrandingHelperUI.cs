@@ -129,16 +129,16 @@ namespace BrandingHelperUI
             {
                 if (DialogObj != null)
                 {
-                    BrandingHelperUI BrandingHelper = BrandingHelperUI.GetBrandingHelperUI();
-                    if (BrandingHelper.Init())
+                    BrandingHelperUI brandingHelper = BrandingHelperUI.GetBrandingHelperUI();
+                    if (brandingHelper.Init())
                     {
                         if (bUpdateBrandName)
                         {
                             DialogObj.Text = BrandingHelperUI.BrandName;
                         }
 
-                        Icon bigIcon = BrandingHelper.GetImage(CWA_CoreBrandingIcon, 128, 128);
-                        Icon smallIcon = BrandingHelper.GetImage(CWA_CoreBrandingIcon, 16, 16);
+                        Icon bigIcon = brandingHelper.GetImage(CWA_CoreBrandingIcon, 128, 128);
+                        Icon smallIcon = brandingHelper.GetImage(CWA_CoreBrandingIcon, 16, 16);
 
                         // Both icons must be present; setting only one would leave the title bar
                         // and taskbar icons mismatched.
@@ -152,7 +152,7 @@ namespace BrandingHelperUI
                         {
                             // The process name serves as the taskbar pinning identity, so every
                             // window of this process groups together.
-                            BrandingHelper.UpdatePinProperty(DialogObj.Handle, Process.GetCurrentProcess().ProcessName);
+                            brandingHelper.UpdatePinProperty(DialogObj.Handle, Process.GetCurrentProcess().ProcessName);
                         }
                     }
                 }
@@ -175,16 +175,16 @@ namespace BrandingHelperUI
             {
                 if (WindowObj != null)
                 {
-                    BrandingHelperUI BrandingHelper = BrandingHelperUI.GetBrandingHelperUI();
-                    if (BrandingHelper.Init())
+                    BrandingHelperUI brandingHelper = BrandingHelperUI.GetBrandingHelperUI();
+                    if (brandingHelper.Init())
                     {
                         if (bUpdateText)
                         {
                             WindowObj.Title = BrandingHelperUI.BrandName;
                         }
 
-                        Icon smallIcon = BrandingHelper.GetImage(CWA_CoreBrandingIcon, 32, 32);
-                        Icon bigIcon = BrandingHelper.GetImage(CWA_CoreBrandingIcon, 128, 128);
+                        Icon smallIcon = brandingHelper.GetImage(CWA_CoreBrandingIcon, 32, 32);
+                        Icon bigIcon = brandingHelper.GetImage(CWA_CoreBrandingIcon, 128, 128);
                         
                         System.Windows.Interop.WindowInteropHelper InteropHelper = new System.Windows.Interop.WindowInteropHelper(WindowObj);
                         // EnsureHandle creates the native window if it is not yet shown, so icons
@@ -201,7 +201,7 @@ namespace BrandingHelperUI
 
                             if (bUpdatePinProerty)
                             {
-                                BrandingHelper.UpdatePinProperty(pWind, Process.GetCurrentProcess().ProcessName);
+                                brandingHelper.UpdatePinProperty(pWind, Process.GetCurrentProcess().ProcessName);
                             }
                         }
                     }

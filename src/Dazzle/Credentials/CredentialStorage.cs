@@ -316,12 +316,12 @@ namespace Dazzle.Credentials
                             out string out_user, out string out_domain,
                             out PasswordContainer out_password)
         {
-            UnicodeEncoding Encoding = new UnicodeEncoding();
+            UnicodeEncoding encoding = new UnicodeEncoding();
 
             // The optional entropy must be built exactly as in Encrypt: the same scheme, host,
             // encoding and fixedEntropy. Any difference, including a changed registry Guid, makes
             // Unprotect fail.
-            byte[] hostencoded = Xor(Encoding.GetBytes(scheme + "\n" + host), fixedEntropy);
+            byte[] hostencoded = Xor(encoding.GetBytes(scheme + "\n" + host), fixedEntropy);
 
             byte[] decrypted;
             try
@@ -354,7 +354,7 @@ namespace Dazzle.Credentials
                     int decrypted_offset = 0;
 
                     // Get username:
-                    char[] data = Encoding.GetChars(decrypted);
+                    char[] data = encoding.GetChars(decrypted);
                     try
                     {
                         for (; decrypted_offset < data.Length; decrypted_offset++)

@@ -34,7 +34,7 @@ namespace Dazzle.Credentials
 		#endregion
 
 		#region Fields
-		private string     __key;
+		private string     key;
 		private static     string      clientName;
 		private static     string      clientAddress;
 		private string     storeID;
@@ -164,7 +164,7 @@ namespace Dazzle.Credentials
 			bool		allowSavePassword,
 			bool		serverSupportsInteratedAuth)
 		{
-			this.__key      = key;
+			this.key        = key;
 			this.storeID    = storeID;
 			this.storeDisplayName = storeDisplayName;
 			this.host        = host;
@@ -492,7 +492,7 @@ namespace Dazzle.Credentials
 			// and number of characters in password (must guess that 
 			// each has single byte characters)
 
-			using (SecureString pwdString = msgPostPassword.Length > 0 ? password.ToCtxs1SecureString() : new SecureString())
+			using (SecureString pwdString = msgPostPassword.Length > 0 ? password.ToCtx1SecureString() : new SecureString())
 			{
 				httpwrequest.ContentLength =
 					Encoding.UTF8.GetByteCount(msg.ToString()) +
@@ -613,7 +613,7 @@ namespace Dazzle.Credentials
 
 		    ICredManager iface = this;
             iface.ScrubCredentials(true, false);
-		    CredManager.DropCredManager(__key, this);
+		    CredManager.DropCredManager(key, this);
 		}
 		#endregion
 
@@ -1075,10 +1075,10 @@ namespace Dazzle.Credentials
 							return ChangePasswordResult.ErrorOperationFailed;
 						}
 
-						XmlNode ErrorIdNode = node.SelectSingleNode("//ErrorId");
-						if (ErrorIdNode != null)
+						XmlNode errorIdNode = node.SelectSingleNode("//ErrorId");
+						if (errorIdNode != null)
 						{
-							Tracer.PNA.Trace("ErrorId element found: {0}", ErrorIdNode.InnerText);
+							Tracer.PNA.Trace("ErrorId element found: {0}", errorIdNode.InnerText);
 							return ChangePasswordResult.ErrorOperationFailed;
 						}
 
@@ -1135,7 +1135,7 @@ namespace Dazzle.Credentials
 		{
 			using (SecureString pwd = strType == StringType.PLAIN_SECURE_STRING
 				? password.ToPlainSecureString()
-				: password.ToCtxs1SecureString())
+				: password.ToCtx1SecureString())
 			{
 				IntPtr ptr = IntPtr.Zero;
 				RuntimeHelpers.PrepareConstrainedRegions();

@@ -66,10 +66,10 @@ namespace Dazzle.Credentials
 						// between allocation and assignment.
 						passwordPtr = Marshal.SecureStringToBSTR(password);
 					}
-					var x = (char*)passwordPtr;
+					var chars = (char*)passwordPtr;
 					for (var i = 0; i < length; i++)
 					{
-						input[i] = x[i];
+						input[i] = chars[i];
 					}
 				}, (__, _) =>
 				{
@@ -246,7 +246,7 @@ namespace Dazzle.Credentials
 			return pass;
 		}
 
-		internal unsafe SecureString ToCtxs1SecureString()
+		internal unsafe SecureString ToCtx1SecureString()
 		{
 			var result = new SecureString();
 			using (var plain = this.ToPlainSecureString())

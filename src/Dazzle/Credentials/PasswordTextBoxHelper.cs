@@ -34,25 +34,25 @@ namespace Dazzle.Credentials
 			}
 
 			// check each letter in both strings until we find an index/letter that doesn't match
-			var signatureEnumerator = textBox.Text.GetEnumerator();
-			var passwordEnumerator = signature.GetEnumerator();
+			var textEnumerator = textBox.Text.GetEnumerator();
+			var signatureEnumerator = signature.GetEnumerator();
 			int i;
 
 			// The first position where the box no longer shows the signature pattern is where the
 			// typed character sits.
 			for (i = 0; i < textBox.Text.Length; i++)
 			{
-				signatureEnumerator.MoveNext();
+				textEnumerator.MoveNext();
 
 				// move to to first letter no matter what
-				if (!passwordEnumerator.MoveNext())
+				if (!signatureEnumerator.MoveNext())
 				{
-					passwordEnumerator.Reset();
-					passwordEnumerator.MoveNext();
+					signatureEnumerator.Reset();
+					signatureEnumerator.MoveNext();
 				}
 
 				// references don't match
-				if (signatureEnumerator.Current != passwordEnumerator.Current)
+				if (textEnumerator.Current != signatureEnumerator.Current)
 				{
 					break;
 				}
@@ -86,13 +86,13 @@ namespace Dazzle.Credentials
 
 			if (textBox.Text.Length == password.Length)
 			{
-				password.SetAt(i, signatureEnumerator.Current);
+				password.SetAt(i, textEnumerator.Current);
 			}
 			else if (added)
 			{
 				// After the loop the enumerator's current value is the newly typed character at
 				// index i.
-				password.InsertAt(i, signatureEnumerator.Current);
+				password.InsertAt(i, textEnumerator.Current);
 			}
 			else
 			{
@@ -101,19 +101,19 @@ namespace Dazzle.Credentials
 
 			i = 0;
 
-			passwordEnumerator.Reset();
+			signatureEnumerator.Reset();
 
 			var newText = "";
 			// The box is refilled with the signature pattern so the typed character never stays on
 			// show.
 			for (i = 0; i < textBox.Text.Length; i++)
 			{
-				if (!passwordEnumerator.MoveNext())
+				if (!signatureEnumerator.MoveNext())
 				{
-					passwordEnumerator.Reset();
-					passwordEnumerator.MoveNext();
+					signatureEnumerator.Reset();
+					signatureEnumerator.MoveNext();
 				}
-				newText = newText + passwordEnumerator.Current;
+				newText = newText + signatureEnumerator.Current;
 			}
 
 			textBox.Text = newText;
