@@ -285,7 +285,7 @@ namespace Dazzle.Credentials
             {
                 for (int i = 0; i < data.Length; i++)
                 {
-                    data[i] = (byte)(0);
+                    data[i] = 0;
                 }
                 // This keeps the array reachable through the loop so the zeroing stores are not
                 // dropped as dead writes.
@@ -303,7 +303,7 @@ namespace Dazzle.Credentials
                 for (int i = 0; i < data.Length; i++)
                 {
                     // Char arrays are blanked with spaces, as in Decrypt, rather than zeros.
-                    data[i] = (char)(32);
+                    data[i] = ' ';
                 }
                 GC.KeepAlive(data);
             }
@@ -362,7 +362,7 @@ namespace Dazzle.Credentials
                             char ch = data[decrypted_offset];
                             // Each character is blanked as soon as it is read, so the cleartext
                             // does not survive in data beyond this loop.
-                            data[decrypted_offset] = (char)(32);
+                            data[decrypted_offset] = ' ';
 
                             if (ch == '\n')
                             {
@@ -378,7 +378,7 @@ namespace Dazzle.Credentials
                         for (; decrypted_offset < data.Length; decrypted_offset++)
                         {
                             char ch = data[decrypted_offset];
-                            data[decrypted_offset] = (char)(32);
+                            data[decrypted_offset] = ' ';
 
                             if (ch == '\n')
                             {

@@ -369,9 +369,7 @@ namespace Dazzle.Credentials
 			{
 				if (new Uri(request.Uri).IsFile)
 				{
-					Reply fileReply;
-
-                    fileReply = new Reply();
+					Reply fileReply = new Reply();
                     fileReply.Content = File.ReadAllBytes(new Uri(request.Uri).LocalPath);
 					
                     return fileReply;
@@ -453,8 +451,7 @@ namespace Dazzle.Credentials
 			// Copy in the post-password data.
 			if (postPassword.Length == 0)
 			{
-				String temp = msgPostPassword.ToString();
-				msg.Append(temp);
+				msg.Append(msgPostPassword.ToString());
 				msgPostPassword.Length = 0;
 			}
 
@@ -466,8 +463,7 @@ namespace Dazzle.Credentials
 
 				if (msgPostPassword.Length != 0)
 				{
-					String temp = msgPostPassword.ToString();
-					msg.Append(temp);
+					msg.Append(msgPostPassword.ToString());
 					msgPostPassword.Length = 0;
 				}
 				reply = SSONSendAndReceive(wrequest, msg);
@@ -557,7 +553,7 @@ namespace Dazzle.Credentials
 			reply.ContentType = rsp.ContentType.ToString();
 			reply.Headers = rsp.Headers;
 			reply.Content = rsp.Content;
-			using (System.IO.TextReader reader = new System.IO.StreamReader(new MemoryStream(reply.Content)))
+			using (TextReader reader = new StreamReader(new MemoryStream(reply.Content)))
 			{
 				xmlResult = reader.ReadToEnd();
 			}
@@ -808,9 +804,9 @@ namespace Dazzle.Credentials
 					{
 						ChangePasswordResult ret = ChangePasswordResult.ErrorOperationFailed;
 
-            System.Runtime.InteropServices.GCHandle oldgch = new System.Runtime.InteropServices.GCHandle();
+            GCHandle oldgch = new GCHandle();
             string oldPass = null; // Managed memory copy of old password
-						System.Runtime.InteropServices.GCHandle newgch = new System.Runtime.InteropServices.GCHandle();
+						GCHandle newgch = new GCHandle();
             string newPass = null; // Managed memory copy of new password
 						SecureString oldSecPassword = oldpassword.ToPlainSecureString();
 						SecureString newSecPassword = newpassword.ToPlainSecureString(); 
@@ -1059,7 +1055,7 @@ namespace Dazzle.Credentials
 
 					Tracer.PNA.Trace("Processing HTTP response");
 					XmlDocument doc = new XmlDocument();
-					doc.XmlResolver = (XmlResolver) null;
+					doc.XmlResolver = null;
 					using (Stream strm = response.GetResponseStream())
 					{
 						StreamReader sr = new StreamReader(strm, Encoding.UTF8);
